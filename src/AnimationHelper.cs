@@ -199,7 +199,7 @@ namespace CatchingLedge {
         /// Eye offset above the entity position; with Pos.Y 64.5 the eye is at 66.12, enough to
         /// grab a ledge whose top is 66.
         /// </summary>
-        private const double HeadLevel = 1.62;
+        internal const double HeadLevel = 1.62;
 
         // wait phase state
         private bool waitActive;
@@ -359,6 +359,7 @@ namespace CatchingLedge {
                     // every ledge animation.
                     CancelWait();
                     HangingState.Start(capi, player);
+                    if (CatchingLedgeConfig.HoldToCatch) StartHoldMonitor();
                 }
             });
         }
