@@ -2,7 +2,6 @@
 // key and hangs from the ledge. Usage: dotnet run --project example -- [data folder]
 using System;
 using System.IO;
-using System.Linq;
 using CatchingLedge;
 using GameStandIn;
 using Vintagestory.API.Client;
@@ -34,7 +33,6 @@ Console.WriteLine($"y {player.Pos.Y:0.00}, on ground: {player.OnGround}, hanging
 Console.WriteLine($"camera shake: {game.Client.World.CameraShake}");
 Console.WriteLine($"client animations: {string.Join(", ", player.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
 Console.WriteLine($"server animations: {string.Join(", ", game.Server.World.Player.Entity.AnimManager.ActiveAnimationsByAnimCode.Keys)}");
-foreach (var error in game.Client.IngameErrors.Distinct()) Console.WriteLine($"in-game error: {error}");
 
 clientMod.Dispose();
 serverMod.Dispose();
