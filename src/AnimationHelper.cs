@@ -177,7 +177,7 @@ namespace CatchingLedge {
                     mgr.StopAnimation(code);
             // Second pass by substring; for example "sneakidle" and any "fly" or "creative" code
             // are stopped here too.
-            foreach (var kv in mgr.ActiveAnimationsByAnimCode) {
+            foreach (var kv in mgr.ActiveAnimationsByAnimCode.ToList()) {
                 var code = kv.Key.ToLowerInvariant();
                 bool stop = code.Contains("walk") || code.Contains("idle")
                          || code.Contains("look") || code.Contains("sprint")
