@@ -424,9 +424,8 @@ namespace CatchingLedge {
         }
 
         public static void Shutdown() {
-            var i = instance;
-            if (i == null) return;
-            i.CancelWait();
+            if (instance == null) return;
+            instance.CancelWait();
             instance = null;
         }
     }
